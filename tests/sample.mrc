@@ -1,0 +1,1 @@
+00197nam a2200073   4500001000500000245002300005500003600028856005900064rec110aCafé guidecby A.  aSee http://catalog.invalid/note40uhttp://catalog.invalid/oneuhttp://catalog.invalid/two00088nam a2200049   4500001000500000856003300005rec240uhttp://catalog.invalid/three
