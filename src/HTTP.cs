@@ -50,12 +50,16 @@ namespace check_url
 		private int pTimeout = 25000;
 
 		protected virtual void SendEvent(EventArgs e) {
-			UpdateStatus(this, e);
+			if (UpdateStatus != null) {
+				UpdateStatus(this, e);
+			}
 		}
 
 
 		#region Public Methods
-		public HTTPClass() {}
+		public HTTPClass() {
+			ServicePointManager.CertificatePolicy = new AcceptAllCertificatePolicy();
+		}
 		
 		public REPORT_TYPE reportType
 		{
@@ -155,17 +159,17 @@ namespace check_url
 			while(work.Peek() > -1) {
 
 
-				// Aborting returns before the reader is closed and before the converted temp file
-				// is deleted.
 				if (Abort_Process) { 
+					work.Close();
+					if (System.IO.File.Exists(lTempname)) {
+						System.IO.File.Delete(lTempname);
+					}
 					return false; 
 				}
 				NextLine = work.ReadLine();
 
 				//Check for the end of the record 
 				if (NextLine.Length == 0 || work.Peek()== -1) {
-					// The title is not reset between records, so a record without a title field
-					// reuses the previous record's title.
 					if (Title.Trim() == "") {
 						Title = "undefined";
 					}
@@ -179,6 +183,7 @@ namespace check_url
 						mList.Add(stype);
 					}
 					mURLs.Clear();
+					Title = "";
 					continue;
 				}
 				
@@ -189,10 +194,8 @@ namespace check_url
 					for (int i = 0; i < fields.Length;i++) {
 						if (NextLine.StartsWith("=" + fields[i])) {
 							Regex nul;
-							// The greedy match runs to the end of the line, so a second link on
-							// the same line stays inside the first match; cutting at the first
-							// space or "$" below keeps only the first link.
-							nul = new Regex("(http|https)://.*[^ $]");
+							// Each link ends at the first space or "$".
+							nul = new Regex("(http|https)://[^ $]+");
 							MatchCollection mc = nul.Matches(NextLine);
 					
 							foreach (Match m in mc) {
@@ -215,7 +218,7 @@ namespace check_url
 				} else {
 					#region scan All Fields
 					Regex pull;
-					pull = new Regex("(http|https)://.*[^ $]");
+					pull = new Regex("(http|https)://[^ $]+");
 					MatchCollection matchC = pull.Matches(NextLine);
 					foreach(Match m in matchC) {
 						string mURL = m.Value;
@@ -274,7 +277,7 @@ namespace check_url
 					"</record>\n"; 
 
 				stream.WriteLine(record);
-				// Raised once per checked link; UpdateStatus throws if no handler is attached.
+				// Raised once per checked link, when a handler is attached.
 				SendEvent(new EventArgs());
 			}
 			// Closes the root element that Generate_Header opens.
@@ -330,7 +333,7 @@ namespace check_url
 				ptype.statuscode = Convert.ToInt32(httpresp.StatusCode).ToString();
 				ptype.statusmessage = httpresp.StatusDescription; 
 				ptype.lastmod = httpresp.LastModified.ToString();
-				ptype.contentlength = "0";
+				ptype.contentlength = httpresp.ContentLength.ToString();
 			}
 			catch (System.Net.WebException web)
 			{				
