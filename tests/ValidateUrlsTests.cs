@@ -117,10 +117,12 @@ public class ValidateUrlsTests
 		TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
 		closed.Start();
 		closed.Stop();
+		// The https server's certificate is self-signed.
+		int https = Serve(p => Reply("200 OK"), new X509Certificate2(Path.Combine(Dir, "test.pfx"), ""));
 		string report = Run(new HTTPClass { IsMARC = false }, Mnemonic("=856  40$u" + Url + "a$u" + Url + "missing$u" + Url +
-			"moved\n=856  40$uhttp://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/\n\n"), "856");
-		Assert.Equal(new[] { "200", "404", "200", "ConnectFailure" }, Column(report, "statuscode"));
-		Assert.Equal(new[] { "OK", "Not Found", "OK", "" }, Column(report, "statusmessage"));
+			"moved\n=856  40$uhttp://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/$uhttps://127.0.0.1:" + https + "/a\n\n"), "856");
+		Assert.Equal(new[] { "200", "404", "200", "ConnectFailure", "200" }, Column(report, "statuscode"));
+		Assert.Equal(new[] { "OK", "Not Found", "OK", "", "OK" }, Column(report, "statusmessage"));
 		Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc).ToLocalTime(), DateTime.Parse(Column(report, "lastmodified")[0]));
 		Assert.Equal("2", Column(report, "contentlength")[0]);
 		Assert.Equal("", Column(report, "error")[0]);
@@ -133,13 +135,6 @@ public class ValidateUrlsTests
 			Mnemonic("=856  40$uhttp://nowhere.invalid/a\n\n"), "856"), "statuscode"));
 		Assert.Equal(new[] { "Timeout" }, Column(Run(new HTTPClass { IsMARC = false, Timeout = 1000 },
 			Mnemonic("=856  40$u" + Url + "slow\n\n"), "856"), "statuscode"));
-	}
-
-	[Fact]
-	public void HttpsLinkWithAnUntrustedCertificateGivesItsStatus() {
-		int port = Serve(p => Reply("200 OK"), new X509Certificate2(Path.Combine(Dir, "test.pfx"), ""));
-		Assert.Equal(new[] { "200" }, Column(Run(new HTTPClass { IsMARC = false },
-			Mnemonic("=856  40$uhttps://127.0.0.1:" + port + "/a\n\n"), "856"), "statuscode"));
 	}
 
 	[Fact]
