@@ -119,6 +119,7 @@ namespace check_url
 			// matching NULLFIELDS and ZEROFIELDS.
 			if (sDest.Trim().Length == 0) {
 				lError = 3;
+				System.IO.File.Delete(lTempname);
 				return false;
 			}
 
@@ -130,6 +131,7 @@ namespace check_url
 				if (iOut == 0) 
 				{
 					lError = -iError;
+					System.IO.File.Delete(lTempname);
 					return(false); 
 				}
 				mTempFile = lTempname; 
@@ -141,10 +143,12 @@ namespace check_url
 
 			if (fields == null) {
 				lError = 1; 
+				System.IO.File.Delete(lTempname);
 				return(false);
 			}
 			if (fields.Length == 0) {
 				lError = 2; 
+				System.IO.File.Delete(lTempname);
 				return(false);
 			}
 			#endregion
@@ -156,7 +160,7 @@ namespace check_url
 			string Title = ""; 
 
 			ArrayList mURLs = new ArrayList(); 
-			while(work.Peek() > -1) {
+			while(NextLine != null) {
 
 
 				if (Abort_Process) { 
@@ -169,7 +173,7 @@ namespace check_url
 				NextLine = work.ReadLine();
 
 				//Check for the end of the record 
-				if (NextLine.Length == 0 || work.Peek()== -1) {
+				if (NextLine == null || NextLine.Length == 0) {
 					if (Title.Trim() == "") {
 						Title = "undefined";
 					}
@@ -238,8 +242,8 @@ namespace check_url
 				} //All
 
 				// A title field must start with "=" plus the tag, so a four-character prefix only
-				// matches three-character tags; a line shorter than four characters throws here.
-				if (NextLine.Substring(0,4) == ("=" + MARC_Title)) {
+				// matches three-character tags.
+				if (NextLine.Length >= 4 && NextLine.Substring(0,4) == ("=" + MARC_Title)) {
 					int iT = -1; 
 					if (int.TryParse(MARC_Title, out iT)) {
 						if (iT < 10) {
@@ -323,9 +327,8 @@ namespace check_url
 				WebResponse response = httpreq.GetResponse();
 				httpresp = (HttpWebResponse)response;
 		
-				// Only headers are read after this; status fields are taken from the closed
-				// response and the body is never downloaded.
-				httpresp.Close();
+				// Only headers are read; the response is closed after them and the body is never
+				// downloaded.
 				mEnd = DateTime.Now;
 				TimeSpan ts = mEnd.Subtract(mStart);
 
@@ -334,6 +337,7 @@ namespace check_url
 				ptype.statusmessage = httpresp.StatusDescription; 
 				ptype.lastmod = httpresp.LastModified.ToString();
 				ptype.contentlength = httpresp.ContentLength.ToString();
+				httpresp.Close();
 			}
 			catch (System.Net.WebException web)
 			{				
@@ -350,6 +354,7 @@ namespace check_url
 
 					if (web.Response != null) {
 						ptype.statusmessage = ((HttpWebResponse)web.Response).StatusDescription;
+						web.Response.Close();
 					} else {
 						ptype.statusmessage = ""; 
 					}

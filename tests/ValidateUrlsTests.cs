@@ -82,6 +82,8 @@ public class ValidateUrlsTests
 		string report = Run(new HTTPClass { IsMARC = false }, Mnemonic("=245  10$aPlain$cB.\n=856  40$u" + Url + "a\n\n"), "856");
 		Assert.Equal(new[] { "Plain$cB." }, Column(report, "title"));
 		Assert.Equal(new[] { Url + "a" }, Column(report, "url"));
+		// A short line is passed over, and the last line is read though no empty line follows it.
+		Assert.Equal(new[] { Url + "b" }, Column(Run(new HTTPClass { IsMARC = false }, Mnemonic("=9\n=856  40$u" + Url + "b\n"), "856"), "url"));
 	}
 
 	[Fact]
