@@ -118,7 +118,7 @@ namespace check_url
 			// Code 3 matches UNDEFINED_FILE; null and empty field lists below return 1 and 2,
 			// matching NULLFIELDS and ZEROFIELDS.
 			if (sDest.Trim().Length == 0) {
-				lError = 3;
+				lError = UNDEFINED_FILE;
 				System.IO.File.Delete(lTempname);
 				return false;
 			}
@@ -142,12 +142,12 @@ namespace check_url
 			#region Fields
 
 			if (fields == null) {
-				lError = 1; 
+				lError = NULLFIELDS; 
 				System.IO.File.Delete(lTempname);
 				return(false);
 			}
 			if (fields.Length == 0) {
-				lError = 2; 
+				lError = ZEROFIELDS; 
 				System.IO.File.Delete(lTempname);
 				return(false);
 			}
