@@ -302,12 +302,9 @@ namespace check_url
 			HttpWebRequest httpreq; 
 			HttpWebResponse httpresp = null;
 			CookieContainer cookiejar;
-			DateTime mStart = new DateTime(); 
-			DateTime mEnd = new DateTime(); 
 
 			try
 			{
-				mStart = DateTime.Now;
 				cookiejar = new CookieContainer();
 								
 				httpreq =  (HttpWebRequest)WebRequest.Create (ptype.url);
@@ -324,14 +321,10 @@ namespace check_url
 				httpreq.MaximumAutomaticRedirections = 4; 
 				httpreq.AutomaticDecompression = DecompressionMethods.Deflate; 
 				
-				WebResponse response = httpreq.GetResponse();
-				httpresp = (HttpWebResponse)response;
+				httpresp = (HttpWebResponse)httpreq.GetResponse();
 		
 				// Only headers are read; the response is closed after them and the body is never
 				// downloaded.
-				mEnd = DateTime.Now;
-				TimeSpan ts = mEnd.Subtract(mStart);
-
 				// The numeric status is stored as text, for example 200 rather than "OK".
 				ptype.statuscode = Convert.ToInt32(httpresp.StatusCode).ToString();
 				ptype.statusmessage = httpresp.StatusDescription; 
