@@ -197,10 +197,9 @@ namespace check_url
 					#region scan Individual Fields
 					for (int i = 0; i < fields.Length;i++) {
 						if (NextLine.StartsWith("=" + fields[i])) {
-							Regex nul;
 							// Each link ends at the first space or "$".
-							nul = new Regex("(http|https)://[^ $]+");
-							MatchCollection mc = nul.Matches(NextLine);
+							Regex linkPattern = new Regex("(http|https)://[^ $]+");
+							MatchCollection mc = linkPattern.Matches(NextLine);
 					
 							foreach (Match m in mc) {
 								string mURL = m.Value;
@@ -221,9 +220,8 @@ namespace check_url
 					#endregion
 				} else {
 					#region scan All Fields
-					Regex pull;
-					pull = new Regex("(http|https)://[^ $]+");
-					MatchCollection matchC = pull.Matches(NextLine);
+					Regex linkPattern = new Regex("(http|https)://[^ $]+");
+					MatchCollection matchC = linkPattern.Matches(NextLine);
 					foreach(Match m in matchC) {
 						string mURL = m.Value;
 
