@@ -105,7 +105,7 @@ namespace check_url
 
 			lError = 0; 
 			
-			string mTempFile = sSource;
+			string mMnemonicFile = sSource;
 
 
 			string lTempname = System.IO.Path.GetTempFileName();
@@ -134,7 +134,7 @@ namespace check_url
 					System.IO.File.Delete(lTempname);
 					return(false); 
 				}
-				mTempFile = lTempname; 
+				mMnemonicFile = lTempname; 
 
 			}
 
@@ -154,7 +154,7 @@ namespace check_url
 			#endregion
 			#region Read the file into an array
 			ArrayList mList = new ArrayList();
-			work = new StreamReader(mTempFile, System.Text.Encoding.UTF8);
+			work = new StreamReader(mMnemonicFile, System.Text.Encoding.UTF8);
 
 			string NextLine = "";
 			string Title = ""; 
